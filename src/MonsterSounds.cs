@@ -491,15 +491,15 @@ namespace MonsterSounds
 
         private void PlayStep()
         {
-            // A rule can carry several clips; vary it per step and skip the one played last, on top
-            // of the pitch change, or back-to-back repeats sound like the same footfall at a new speed.
-            if (!TryPickClip(out var clip, out var file))
-                return;
-
             // Only one clip at a time per monster, on top of the distance gating: a step that arrives while
             // the previous clip is still playing is dropped. Monsters that stop and start would otherwise
             // stack them up in their ear, slower than a clip can play out.
             if (_source.isPlaying)
+                return;
+
+            // A rule can carry several clips; vary it per step and skip the one played last, on top
+            // of the pitch change, or back-to-back repeats sound like the same footfall at a new speed.
+            if (!TryPickClip(out var clip, out var file))
                 return;
 
             var variation = _rule.PitchVariation;
