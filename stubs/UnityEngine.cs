@@ -152,8 +152,8 @@ namespace UnityEngine
     public sealed class AudioSource : Component
     {
         private float _playingUntil = float.NegativeInfinity;
-        public bool playOnAwake = true;
-        public float spatialBlend, dopplerLevel = 1f, minDistance = 1f, maxDistance = 500f, pitch = 1f;
+        public bool playOnAwake;
+        public float spatialBlend, dopplerLevel, minDistance, maxDistance, pitch = 1f;
         public AudioRolloffMode rolloffMode;
 
         public bool isPlaying => Time.time < _playingUntil;
