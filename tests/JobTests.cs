@@ -1,7 +1,6 @@
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using UnityEngine;
 using Xunit;
 
 namespace MonsterSounds.Tests
@@ -130,19 +129,10 @@ namespace MonsterSounds.Tests
 {
     public class FootstepTests : PluginTest
     {
-        private GameObject StartWalker(string rule, params string[] clips)
-        {
-            foreach (var clip in clips)
-                WriteWav("sounds/" + clip, 0.05f);
-            Write("sounds/monsters.txt", rule);
-            StartPlugin();
-            return Spawn("Walker");
-        }
-
         [Fact]
         public void WalkingPlaysAStepEachStepDistanceAndCarriesTheRest()
         {
-            var walker = StartWalker("Walker | a.wav | 0.5 | 1 | 0.4 | 0.2", "a.wav");
+            var walker = StartWalker("Walker | a.wav | 0.5 | 1 | 0.4 | 0.2", 0.05f, "a.wav");
 
             Walk(walker, 0.3f, 4);
             Assert.Single(Played);
@@ -158,7 +148,7 @@ namespace MonsterSounds.Tests
         [Fact]
         public void CreepingAndTeleportsPlayNothing()
         {
-            var walker = StartWalker("Walker | a.wav | 0.5 | 1 | 0.5", "a.wav");
+            var walker = StartWalker("Walker | a.wav | 0.5 | 1 | 0.5", 0.05f, "a.wav");
 
             Walk(walker, 0.04f, 30);
             Walk(walker, 0.9f, 1);
@@ -171,7 +161,7 @@ namespace MonsterSounds.Tests
         public void StepsWhileAClipPlaysAreDroppedAndNoClipPlaysTwiceInARow()
         {
             WriteWav("sounds/long.wav", 0.25f);
-            var walker = StartWalker("Walker | long.wav, a.wav, b.wav | 0.5 | 1", "a.wav", "b.wav");
+            var walker = StartWalker("Walker | long.wav, a.wav, b.wav | 0.5 | 1", 0.05f, "a.wav", "b.wav");
 
             Walk(walker, 1f, 200);
             Assert.InRange(Played.Count, 80, 160);
@@ -182,18 +172,10 @@ namespace MonsterSounds.Tests
 
     public class SwitchTests : PluginTest
     {
-        private GameObject StartWalker()
-        {
-            WriteWav("sounds/a.wav", 10f);
-            Write("sounds/monsters.txt", "Walker | a.wav | 0.5 | 1");
-            StartPlugin();
-            return Spawn("Walker");
-        }
-
         [Fact]
         public void SwitchingOffStopsTheClipAndSwitchingOnPlaysAgain()
         {
-            var walker = StartWalker();
+            var walker = StartWalker("Walker | a.wav | 0.5 | 1", 10f, "a.wav");
             var switches = new[] { Plugin.Enabled, Plugin.Rules.All.Single().Enabled };
 
             Walk(walker, 0.5f, 2);
@@ -216,7 +198,7 @@ namespace MonsterSounds.Tests
         {
             Write("MonsterSounds.cfg", "[General]\nHostOnly = true\n");
             SemiFunc.IsClientOfAnotherHost = true;
-            var walker = StartWalker();
+            var walker = StartWalker("Walker | a.wav | 0.5 | 1", 10f, "a.wav");
 
             Walk(walker, 0.5f, 4);
             Assert.Empty(Played);

@@ -74,6 +74,16 @@ namespace MonsterSounds.Tests
             return enemy;
         }
 
+        // Starts the plug-in on one rule whose clips are silent WAVs of the given length, and spawns "Walker".
+        protected GameObject StartWalker(string rule, float clipSeconds, params string[] clips)
+        {
+            foreach (var clip in clips)
+                WriteWav("sounds/" + clip, clipSeconds);
+            Write("sounds/monsters.txt", rule);
+            StartPlugin();
+            return Spawn("Walker");
+        }
+
         // Frames of 0.1 s, the enemy moving by the given step along x in each.
         protected static void Walk(GameObject enemy, float perFrame, int frames)
         {
