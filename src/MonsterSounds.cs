@@ -431,7 +431,7 @@ namespace MonsterSounds
             _source.rolloffMode = AudioRolloffMode.Linear;
             // Full volume within 1.5 units, fading linearly to silence at MaxHearingDistance; a
             // rule's range should stay above this.
-            _source.minDistance = TeleportStep;
+            _source.minDistance = 1.5f;
             _source.maxDistance = _rule.MaxHearingDistance;
 
             _lastPos = _follow.position;
