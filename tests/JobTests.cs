@@ -123,10 +123,7 @@ namespace MonsterSounds.Tests
             Assert.Contains("'Broken Walker' matched 'Walker' but its Enemy reference was null", Output);
         }
     }
-}
 
-namespace MonsterSounds.Tests
-{
     public class FootstepTests : PluginTest
     {
         [Fact]
